@@ -55,6 +55,9 @@ namespace Fennovo.Agent
             // Lets the server end the application. Application.Exit closes the form with
             // ApplicationExitCall, which Form1_FormClosing does not cancel.
             _serv.Exit = Application.Exit;
+            // The form stays hidden, so its handle is made here for the server's events to be
+            // marshalled to the UI thread.
+            CreateHandle();
         }
 
         void _timerOldVersionAlert_Tick(object sender, EventArgs e)
