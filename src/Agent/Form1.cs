@@ -53,11 +53,13 @@ namespace Fennovo.Agent
             _logging = bool.Parse(System.Configuration.ConfigurationManager.AppSettings.Get("logInMenu") ?? "false");
             _serv.LogLevel = _logging ? Level.All : Level.Warn;
             // Lets the server end the application. Application.Exit closes the form with
-            // ApplicationExitCall, which Form1_FormClosing does not cancel.
-            _serv.Exit = Application.Exit;
-            // The form stays hidden, so its handle is made here for the server's events to be
-            // marshalled to the UI thread.
+            // ApplicationExitCall, which Form1_FormClosing does not cancel. It runs on the UI
+            // thread, and the icon is hidden first, as in ExitClick.
+            _serv.Exit = () => BeginInvoke(new Action(() => { _trayIcon.Visible = false; Application.Exit(); }));
+            // The form stays hidden, so its handle and the log list's are made here for the
+            // server's events to be marshalled to the UI thread.
             CreateHandle();
+            var handle = _lvLog.Handle;
         }
 
         void _timerOldVersionAlert_Tick(object sender, EventArgs e)
