@@ -3,14 +3,9 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
-using System.Windows.Forms;
-using Fennovo.Agent;
 using Fennovo.Service;
 using Xunit;
 
@@ -40,10 +35,10 @@ namespace Fennovo.Tests
             return Process.Start(new ProcessStartInfo("mono", "Fennovo.Agent.exe " + argument) { WorkingDirectory = _dir, UseShellExecute = false, RedirectStandardOutput = true });
         }
 
-        KeyValueConfigurationCollection Settings()
+        Configuration Config()
         {
             var fileMap = new ExeConfigurationFileMap { ExeConfigFilename = Path.Combine(_dir, "Fennovo.Agent.exe.config") };
-            return ConfigurationManager.OpenMappedExeConfiguration(fileMap, ConfigurationUserLevel.None).AppSettings.Settings;
+            return ConfigurationManager.OpenMappedExeConfiguration(fileMap, ConfigurationUserLevel.None);
         }
 
         [Fact]
@@ -53,7 +48,7 @@ namespace Fennovo.Tests
             listener.Start();
             int held = ((IPEndPoint)listener.LocalEndpoint).Port;
             int free = CryptoServer.GetFreePorts(new List<int> { 18380, 18480 })[0];
-            var config = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = Path.Combine(_dir, "Fennovo.Agent.exe.config") }, ConfigurationUserLevel.None);
+            var config = Config();
             config.AppSettings.Settings.Add("ports", held + ", " + free);
             config.Save();
 
@@ -61,7 +56,7 @@ namespace Fennovo.Tests
             Assert.True(install.WaitForExit(30000));
             listener.Stop();
 
-            Assert.Equal(free.ToString(), Settings()["port"].Value);
+            Assert.Equal(free.ToString(), Config().AppSettings.Settings["port"].Value);
             Assert.True(Contains(StoreName.CertificateAuthority, "ComodoCross1.cer"));
             Assert.True(Contains(StoreName.CertificateAuthority, "ComodoCross2.cer"));
             Assert.True(Contains(StoreName.Root, "AddTrustRoot.cer"));
@@ -89,7 +84,7 @@ namespace Fennovo.Tests
         public void AgentListensLogsAndEndsOnExitRequest(string argument)
         {
             int port = CryptoServer.GetFreePorts(new List<int> { 18580, 18680 })[0];
-            var config = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = Path.Combine(_dir, "Fennovo.Agent.exe.config") }, ConfigurationUserLevel.None);
+            var config = Config();
             config.AppSettings.Settings.Add("port", port.ToString());
             config.Save();
 

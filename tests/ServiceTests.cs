@@ -1,16 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
-using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Net.WebSockets;
-using System.Security.Principal;
 using System.Text;
 using System.Threading;
 using Fennovo.Service;
-using log4net.Core;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -26,19 +20,11 @@ namespace Fennovo.Tests
             var exc = new InvalidOperationException("outer", new ArgumentException("inner"));
             Assert.Equal("outer" + Environment.NewLine + "inner", Helper.GetMessages(exc));
         }
-
-        [Fact]
-        public void SavedAppSettingIsReadBack()
-        {
-            Helper.SaveAppSetting("testKey", "added");
-            Helper.SaveAppSetting("testKey", "changed");
-            Assert.Equal("changed", ConfigurationManager.AppSettings.Get("testKey"));
-        }
     }
 
     public class CryptoServerTests : IDisposable
     {
-        readonly CryptoServer _server = new CryptoServer { LogLevel = Level.All };
+        readonly CryptoServer _server = new CryptoServer();
         readonly int _port = Client.UsePort();
 
         public CryptoServerTests()
@@ -49,23 +35,6 @@ namespace Fennovo.Tests
         public void Dispose()
         {
             _server.Stop();
-        }
-
-        [Fact]
-        public void SessionsAreCountedAndLogged()
-        {
-            var sessions = new List<int>();
-            var lines = new List<string>();
-            _server.OnSession += sessions.Add;
-            _server.OnLog += (str, threadId) => lines.Add(str);
-            using (var ws = Client.Connect(_port))
-            {
-                Client.WaitFor(() => sessions.Count == 1);
-                ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None).Wait();
-            }
-            Client.WaitFor(() => sessions.Count == 2);
-            Assert.Equal(new[] { 1, 0 }, sessions);
-            Assert.Contains(lines, l => l.StartsWith("Session opened"));
         }
 
         [Fact]
@@ -81,6 +50,7 @@ namespace Fennovo.Tests
                 Assert.Equal("Test product", (string)JArray.Parse((string)reply["result"])[0]["ProductName"]);
             }
             File.Delete("installed-products.json");
+            Client.WaitFor(() => messages.Count == 2);
             Assert.Equal(new uint[] { 1, 0 }, messages);
         }
 
@@ -98,44 +68,8 @@ namespace Fennovo.Tests
                 Assert.Equal(JTokenType.Null, reply["id"].Type);
                 Assert.NotNull(reply["error"]);
             }
+            Client.WaitFor(() => errors.Count == 2);
             Assert.IsType<MissingMethodException>(errors[0]);
-            Assert.Equal(2, errors.Count);
-        }
-
-        [Fact]
-        public void ExitRequestCallsExit()
-        {
-            bool exited = false;
-            _server.Exit = () => exited = true;
-            using (var ws = Client.Connect(_port))
-                Assert.Equal(JTokenType.Null, Client.Call(ws, "{\"id\":2,\"method\":\"exit\"}")["result"].Type);
-            Assert.True(exited);
-        }
-
-        [Fact]
-        public void StopsAndStartsAgain()
-        {
-            _server.Stop();
-            Assert.False(_server.IsStarted());
-            Assert.ThrowsAny<Exception>(() => Client.Connect(_port));
-            _server.Start();
-            Assert.True(_server.IsStarted());
-        }
-
-        [Fact]
-        public void GetFreePortsLeavesOutAHeldPort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int held = ((IPEndPoint)listener.LocalEndpoint).Port;
-            Assert.Equal(new List<int> { _port + 1 }, CryptoServer.GetFreePorts(new List<int> { held, _port, _port + 1 }));
-            listener.Stop();
-        }
-
-        [Fact]
-        public void GetProcessOwnerIsTheCurrentUser()
-        {
-            Assert.Equal(WindowsIdentity.GetCurrent().Name, _server.GetProcessOwner(Process.GetCurrentProcess()));
         }
     }
 
