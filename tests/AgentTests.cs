@@ -41,6 +41,13 @@ namespace Fennovo.Tests
             return ConfigurationManager.OpenMappedExeConfiguration(fileMap, ConfigurationUserLevel.None);
         }
 
+        void AddSetting(string key, string value)
+        {
+            var config = Config();
+            config.AppSettings.Settings.Add(key, value);
+            config.Save();
+        }
+
         [Fact]
         public void InstallAddsCertificatesAndSavesAFreePort()
         {
@@ -48,9 +55,7 @@ namespace Fennovo.Tests
             listener.Start();
             int held = ((IPEndPoint)listener.LocalEndpoint).Port;
             int free = CryptoServer.GetFreePorts(new List<int> { 18380, 18480 })[0];
-            var config = Config();
-            config.AppSettings.Settings.Add("ports", held + ", " + free);
-            config.Save();
+            AddSetting("ports", held + ", " + free);
 
             var install = Run("install");
             Assert.True(install.WaitForExit(30000));
@@ -84,9 +89,7 @@ namespace Fennovo.Tests
         public void AgentListensLogsAndEndsOnExitRequest(string argument)
         {
             int port = CryptoServer.GetFreePorts(new List<int> { 18580, 18680 })[0];
-            var config = Config();
-            config.AppSettings.Settings.Add("port", port.ToString());
-            config.Save();
+            AddSetting("port", port.ToString());
 
             var agent = Run(argument);
             Client.WaitFor(() => CryptoServer.GetFreePorts(new List<int> { port }).Count == 0);

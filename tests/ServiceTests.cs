@@ -100,10 +100,10 @@ namespace Fennovo.Tests
             return JObject.Parse(Encoding.UTF8.GetString(buffer, 0, result.Count));
         }
 
-        public static void WaitFor(Func<bool> done, Action pump = null)
+        public static void WaitFor(Func<bool> done)
         {
-            for (var end = DateTime.Now.AddSeconds(10); !done() && DateTime.Now < end; Thread.Sleep(20))
-                pump?.Invoke();
+            for (var end = DateTime.Now.AddSeconds(10); !done() && DateTime.Now < end; )
+                Thread.Sleep(20);
             Assert.True(done());
         }
     }
