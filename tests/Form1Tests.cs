@@ -156,16 +156,30 @@ namespace Fennovo.Tests
             string oldProcess = Path.Combine(Path.GetTempPath(), "Fennovo.CryptoService");
             File.Copy("/bin/sleep", oldProcess, true);
             var old = Process.Start(oldProcess, "60");
-            File.WriteAllText("installed-products.json", "[{\"ProductCode\":\"{2}\",\"ProductName\":\"Fennovo Crypto Service\",\"LocalPackage\":\"b.msi\",\"Version\":\"1.0\"}]");
+            File.WriteAllText("installed-products.json", "[{\"ProductCode\":\"{2A0C2F4E-5B7D-4E1A-9C3B-6D8E0F1A2B3C}\",\"ProductName\":\"Fennovo Crypto Service\",\"LocalPackage\":\"b.msi\",\"Version\":\"1.0\"}]");
             var settings = (SettingsBase)typeof(Form1).Assembly.GetType("Fennovo.Agent.Properties.Settings").GetProperty("Default").GetValue(null);
             settings["oldVersionAlert"] = new DateTime(2000, 1, 1);
 
             Call("checkOldVersion");
-            File.Delete("installed-products.json");
 
             Assert.True(old.WaitForExit(5000));
             Assert.Equal("Рекомендуется деинсталлировать \"Fennovo Crypto Service\".", _trayIcon.BalloonTipText);
             Assert.True(DateTime.Now - (DateTime)settings["oldVersionAlert"] < TimeSpan.FromMinutes(1));
+
+            // The tray raises the balloon click once the button is up. The question is answered
+            // Yes, and stubs/msiexec removes the product.
+            Environment.SetEnvironmentVariable("PATH", Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs")) + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+            var yes = Ui(() =>
+            {
+                var timer = new System.Windows.Forms.Timer { Interval = 100 };
+                timer.Tick += (sender, e) => Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.AcceptButton != null)?.AcceptButton.PerformClick();
+                timer.Start();
+                return timer;
+            });
+            Call("_trayIcon_BalloonTipClicked", _trayIcon, EventArgs.Empty);
+            Ui(() => { yes.Dispose(); return 0; });
+            Client.WaitFor(() => File.ReadAllText("installed-products.json") == "[]");
+            File.Delete("installed-products.json");
         }
 
         [Fact]

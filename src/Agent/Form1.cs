@@ -627,9 +627,9 @@ namespace Fennovo.Agent
 
         private void _trayIcon_BalloonTipClicked(object sender, EventArgs e)
         {
-            // Acts only on the uninstall balloon, only while a product code is known, and only on
-            // a left click. Any other balloon click does nothing.
-            if (_uninstallOldVersion.Equals(_trayIcon.BalloonTipText) && !String.IsNullOrEmpty(_oldProductCode) && (MouseButtons & MouseButtons.Left) == MouseButtons.Left)
+            // Acts only on the uninstall balloon and only while a product code is known. Any other
+            // balloon click does nothing. The button is already up when the tray raises the click.
+            if (_uninstallOldVersion.Equals(_trayIcon.BalloonTipText) && !String.IsNullOrEmpty(_oldProductCode))
             {
                 // Keeps the question dialog above other windows, because it is opened from the
                 // tray and not from a visible form.
@@ -665,12 +665,14 @@ namespace Fennovo.Agent
                     return;
                 }
 
-                SaveFileDialog dlg = new SaveFileDialog();
-                dlg.Title = "Сохраните лог";
-                dlg.FileName = "FennovoAgent.log";
-                dlg.RestoreDirectory = true;
-                if (dlg.ShowDialog() == DialogResult.OK)
-                    File.WriteAllLines(dlg.FileName, sb.ToArray());
+                using (SaveFileDialog dlg = new SaveFileDialog())
+                {
+                    dlg.Title = "Сохраните лог";
+                    dlg.FileName = "FennovoAgent.log";
+                    dlg.RestoreDirectory = true;
+                    if (dlg.ShowDialog() == DialogResult.OK)
+                        File.WriteAllLines(dlg.FileName, sb.ToArray());
+                }
             }
             catch (Exception exc)
             {
