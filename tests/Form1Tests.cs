@@ -115,10 +115,10 @@ namespace Fennovo.Tests
         public void StartStopButtonStopsAndStartsTheServer()
         {
             var button = Field<Button>("_btnConnection");
-            Call("button1_Click", button, EventArgs.Empty);
+            Call("_btnConnection_Click", button, EventArgs.Empty);
             Assert.False(_serv.IsStarted());
             Assert.Equal("Старт", button.Text);
-            Call("button1_Click", button, EventArgs.Empty);
+            Call("_btnConnection_Click", button, EventArgs.Empty);
             Assert.True(_serv.IsStarted());
             Assert.Equal("Стоп", button.Text);
         }

@@ -39,7 +39,7 @@ namespace Fennovo.Agent
             this.columnHeader2 = new System.Windows.Forms.ColumnHeader();
             this.columnHeader3 = new System.Windows.Forms.ColumnHeader();
             this.label1 = new System.Windows.Forms.Label();
-            this._btnCopyLog = new System.Windows.Forms.Button();
+            this._btnSaveLog = new System.Windows.Forms.Button();
             this.SuspendLayout();
             // 
             // _btnConnection
@@ -50,7 +50,7 @@ namespace Fennovo.Agent
             this._btnConnection.TabIndex = 0;
             this._btnConnection.Text = "Старт";
             this._btnConnection.UseVisualStyleBackColor = true;
-            this._btnConnection.Click += new System.EventHandler(this.button1_Click);
+            this._btnConnection.Click += new System.EventHandler(this._btnConnection_Click);
             // 
             // label3
             // 
@@ -119,23 +119,23 @@ namespace Fennovo.Agent
             this.label1.TabIndex = 29;
             this.label1.Text = "Лог";
             // 
-            // _btnCopyLog
+            // _btnSaveLog
             // 
-            this._btnCopyLog.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
-            this._btnCopyLog.Location = new System.Drawing.Point(461, 369);
-            this._btnCopyLog.Name = "_btnCopyLog";
-            this._btnCopyLog.Size = new System.Drawing.Size(99, 23);
-            this._btnCopyLog.TabIndex = 30;
-            this._btnCopyLog.Text = "Сохранить лог";
-            this._btnCopyLog.UseVisualStyleBackColor = true;
-            this._btnCopyLog.Click += new System.EventHandler(this._btnCopyLog_Click);
+            this._btnSaveLog.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
+            this._btnSaveLog.Location = new System.Drawing.Point(461, 369);
+            this._btnSaveLog.Name = "_btnSaveLog";
+            this._btnSaveLog.Size = new System.Drawing.Size(99, 23);
+            this._btnSaveLog.TabIndex = 30;
+            this._btnSaveLog.Text = "Сохранить лог";
+            this._btnSaveLog.UseVisualStyleBackColor = true;
+            this._btnSaveLog.Click += new System.EventHandler(this._btnSaveLog_Click);
             // 
             // Form1
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(696, 404);
-            this.Controls.Add(this._btnCopyLog);
+            this.Controls.Add(this._btnSaveLog);
             this.Controls.Add(this.label1);
             this.Controls.Add(this._lvLog);
             this.Controls.Add(this._btnClearLog);
@@ -161,7 +161,7 @@ namespace Fennovo.Agent
         private System.Windows.Forms.NotifyIcon _trayIcon;
 		private System.Windows.Forms.ListView _lvLog;
         private System.Windows.Forms.Label label1;
-        private System.Windows.Forms.Button _btnCopyLog;
+        private System.Windows.Forms.Button _btnSaveLog;
         private System.Windows.Forms.ColumnHeader columnHeader1;
         private System.Windows.Forms.ColumnHeader columnHeader2;
         private System.Windows.Forms.ColumnHeader columnHeader3;

@@ -78,7 +78,7 @@ namespace Fennovo.Agent
         /// <summary>
         /// Запуск или остановка.
         /// </summary>
-        private void button1_Click(object sender, EventArgs e)
+        private void _btnConnection_Click(object sender, EventArgs e)
         {
             try
             {
@@ -651,7 +651,7 @@ namespace Fennovo.Agent
                 _trayIcon.ShowBalloonTip(3000);
         }
 
-        private void _btnCopyLog_Click(object sender, EventArgs e)
+        private void _btnSaveLog_Click(object sender, EventArgs e)
         {
             try
             {
