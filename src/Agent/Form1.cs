@@ -59,7 +59,7 @@ namespace Fennovo.Agent
             // The form stays hidden, so its handle and the log list's are made here for the
             // server's events to be marshalled to the UI thread.
             CreateHandle();
-            var handle = _lvLog.Handle;
+            _ = _lvLog.Handle;
         }
 
         void _timerOldVersionAlert_Tick(object sender, EventArgs e)
@@ -337,10 +337,10 @@ namespace Fennovo.Agent
         {
             try
             {
-                ContextMenuStrip foo = new ContextMenuStrip();
-                foo.Items.Add(_sCopy);
-                foo.ItemClicked += new ToolStripItemClickedEventHandler(cm_ItemClicked);
-                this._lvLog.ContextMenuStrip = foo;
+                ContextMenuStrip logMenu = new ContextMenuStrip();
+                logMenu.Items.Add(_sCopy);
+                logMenu.ItemClicked += new ToolStripItemClickedEventHandler(cm_ItemClicked);
+                this._lvLog.ContextMenuStrip = logMenu;
             }
             catch (Exception exc)
             {
@@ -355,14 +355,14 @@ namespace Fennovo.Agent
                 var sels = _lvLog.SelectedItems;
                 if (e.ClickedItem.Text == _sCopy)
                 {
-                    var sb = string.Empty;
+                    var text = string.Empty;
                     // Rows are copied as time, thread id and text. When nothing is selected, the
                     // clipboard is not touched and no message is shown.
                     foreach (ListViewItem sel in sels)
-                        sb += sel.Text + " " + sel.SubItems[1].Text + " " + sel.SubItems[2].Text + Environment.NewLine;
-                    if (sb.Length > 0)
+                        text += sel.Text + " " + sel.SubItems[1].Text + " " + sel.SubItems[2].Text + Environment.NewLine;
+                    if (text.Length > 0)
                     {
-                        Clipboard.SetText(sb);
+                        Clipboard.SetText(text);
                         MessageBox.Show("Выделенные строки лога скопированы в буфер обмена.");
                     }
                 }
@@ -424,9 +424,9 @@ namespace Fennovo.Agent
                 cmsLog.Click += log_Click;
             }
 
-            var cms = new ToolStripMenuItem {Text = "Закрыть приложение"};
-            cm.Items.Add(cms);
-            cms.Click += ExitClick;
+            var exit = new ToolStripMenuItem {Text = "Закрыть приложение"};
+            cm.Items.Add(exit);
+            exit.Click += ExitClick;
 
             _trayIcon.ContextMenuStrip = cm;
             _trayIcon.Visible = true;
@@ -508,14 +508,12 @@ namespace Fennovo.Agent
             if ((DateTime.Now - Settings.Default.oldVersionAlert).TotalHours < _oldVersionAlertMinHoursPeriod)
                 return;
             string packageStr = new UtilitiesClass().GetInstalledInfo(String.Empty);
-            List<ApplicationInfo> infoJ;
-
-            infoJ = JsonConvert.DeserializeObject<List<ApplicationInfo>>(packageStr);
+            List<ApplicationInfo> installedApps = JsonConvert.DeserializeObject<List<ApplicationInfo>>(packageStr);
             // Reset before the scan so the uninstall balloon click acts only on a product found in
             // this scan.
             _oldProductCode = null;
 
-            foreach (var app in infoJ)
+            foreach (var app in installedApps)
                 if (_oldProductName.Equals(app.ProductName ))
                 {
                     _oldProductCode = app.ProductCode;
@@ -655,11 +653,11 @@ namespace Fennovo.Agent
         {
             try
             {
-                var sb = new List<String>();
+                var lines = new List<String>();
                 foreach (ListViewItem sel in _lvLog.Items)
-                    sb.Add(sel.Text + " " + sel.SubItems[1].Text + " " + sel.SubItems[2].Text);
+                    lines.Add(sel.Text + " " + sel.SubItems[1].Text + " " + sel.SubItems[2].Text);
                 // An empty log shows a message instead of the save dialog.
-                if (sb.Count == 0)
+                if (lines.Count == 0)
                 {
                     MessageBox.Show("Лог пуст.");
                     return;
@@ -671,7 +669,7 @@ namespace Fennovo.Agent
                     dlg.FileName = "FennovoAgent.log";
                     dlg.RestoreDirectory = true;
                     if (dlg.ShowDialog() == DialogResult.OK)
-                        File.WriteAllLines(dlg.FileName, sb.ToArray());
+                        File.WriteAllLines(dlg.FileName, lines.ToArray());
                 }
             }
             catch (Exception exc)
